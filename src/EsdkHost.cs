@@ -264,6 +264,10 @@ namespace DrareNo
                     int startCode = EsdkNative.esdk_start(_sdkHandle);
                     if (startCode != 0)
                     {
+                        // Destroying the instance also releases the key and the self handle
+                        // through OnRelease, so a retry starts from a clean host.
+                        EsdkNative.esdk_destroy(_sdkHandle);
+                        _sdkHandle = IntPtr.Zero;
                         _lastState = "error";
                         _lastReason = "START_CODE_" + startCode;
                         _lastError = "esdk_start returned code " + startCode;
@@ -276,6 +280,14 @@ namespace DrareNo
                 }
                 catch (Exception ex)
                 {
+                    // A failure before the SDK runs releases what this call made so far.
+                    if (!_isRunning)
+                    {
+                        if (_sdkHandle != IntPtr.Zero)
+                            try { EsdkNative.esdk_destroy(_sdkHandle); } catch { }
+                        _sdkHandle = IntPtr.Zero;
+                        OnRelease(IntPtr.Zero);
+                    }
                     _lastState = "error";
                     _lastReason = "HOST_EXCEPTION";
                     _lastError = ex.Message;
@@ -557,8 +569,8 @@ namespace DrareNo
         }
 
         /// <summary>
-        /// Called by native code and by StartWithConsent when initialization fails. The null and
-        /// IsAllocated checks make repeat calls harmless.
+        /// Called by native code and by StartWithConsent when initialization fails or throws. The
+        /// null and IsAllocated checks make repeat calls harmless.
         /// </summary>
         private void OnRelease(IntPtr ctx)
         {
