@@ -248,7 +248,7 @@ namespace DrareNo
                         appIdBytes, (UIntPtr)appIdBytes.Length,
                         out handle);
 
-                    if (code != 0)
+                    if (code != EsdkNative.ESDK_OK)
                     {
                         // Release callbacks
                         OnRelease(key.ctx);
@@ -262,7 +262,7 @@ namespace DrareNo
                     // Pushed before esdk_start so the SDK has DNS settings when it starts.
                     UpdateNetworkLocked();
                     int startCode = EsdkNative.esdk_start(_sdkHandle);
-                    if (startCode != 0)
+                    if (startCode != EsdkNative.ESDK_OK)
                     {
                         // Destroying the instance also releases the key and the self handle
                         // through OnRelease, so a retry starts from a clean host.
@@ -397,7 +397,7 @@ namespace DrareNo
             byte[] buf = new byte[65536];
             UIntPtr actual;
             int sc = EsdkNative.esdk_status_json(_sdkHandle, buf, (UIntPtr)buf.Length, out actual);
-            if (sc == 0)
+            if (sc == EsdkNative.ESDK_OK)
             {
                 // actual counts a trailing NUL. For example, actual = 20 decodes 19 bytes, and
                 // actual = 0 decodes nothing.
@@ -411,7 +411,7 @@ namespace DrareNo
             }
 
             // Drain events
-            while (EsdkNative.esdk_events_next(_sdkHandle, buf, (UIntPtr)buf.Length, out actual) == 0) { }
+            while (EsdkNative.esdk_events_next(_sdkHandle, buf, (UIntPtr)buf.Length, out actual) == EsdkNative.ESDK_OK) { }
         }
 
         /// <summary>
@@ -457,7 +457,7 @@ namespace DrareNo
             len = UIntPtr.Zero;
             try
             {
-                if (_cngKey == null) return 5;
+                if (_cngKey == null) return EsdkNative.ESDK_UNAVAILABLE;
 
                 // CNG ECCPUBLICBLOB layout (EccPublicBlob):
                 //   offset 0:  MagicNumber (4 bytes, LE)
@@ -466,10 +466,10 @@ namespace DrareNo
                 //   offset 40: Y public key (32 bytes)
                 //   offset 72: end
                 byte[] blob = _cngKey.Export(CngKeyBlobFormat.EccPublicBlob);
-                if (blob.Length < 72) return 5;
+                if (blob.Length < 72) return EsdkNative.ESDK_UNAVAILABLE;
 
                 // The SPKI is the 27-byte prefix plus X and Y, so 91 bytes.
-                if (cap.ToUInt64() < (ulong)(SpkiPrefix.Length + 64)) return 2;
+                if (cap.ToUInt64() < (ulong)(SpkiPrefix.Length + 64)) return EsdkNative.ESDK_SDK_ERROR;
 
                 byte[] full = new byte[SpkiPrefix.Length + 64];
                 Buffer.BlockCopy(SpkiPrefix, 0, full, 0, SpkiPrefix.Length);
@@ -478,11 +478,11 @@ namespace DrareNo
 
                 Marshal.Copy(full, 0, outBuf, full.Length);
                 len = (UIntPtr)full.Length;
-                return 0;
+                return EsdkNative.ESDK_OK;
             }
             catch
             {
-                return 5;
+                return EsdkNative.ESDK_UNAVAILABLE;
             }
         }
 
@@ -512,7 +512,7 @@ namespace DrareNo
             actual = UIntPtr.Zero;
             try
             {
-                if (_cngKey == null) return 5;
+                if (_cngKey == null) return EsdkNative.ESDK_UNAVAILABLE;
 
                 // A length over int.MaxValue throws OverflowException, which is caught and returns
                 // 5.
@@ -529,7 +529,7 @@ namespace DrareNo
                     p1363 = ecdsa.SignData(message);
                 }
 
-                if (p1363 == null || p1363.Length != 64) return 5;
+                if (p1363 == null || p1363.Length != 64) return EsdkNative.ESDK_UNAVAILABLE;
 
                 // Extract 32-byte r and 32-byte s from the 64-byte P1363 signature.
                 byte[] r = new byte[32]; byte[] s = new byte[32];
@@ -551,21 +551,21 @@ namespace DrareNo
 
                 // The size is only known after signing, so a buffer that is too small discards
                 // this signature. Any retry produces a new one.
-                if (cap.ToUInt64() < (ulong)totalLen) return 2; // INSUFFICIENT_BUFFER
+                if (cap.ToUInt64() < (ulong)totalLen) return EsdkNative.ESDK_SDK_ERROR; // INSUFFICIENT_BUFFER
 
                 Marshal.Copy(der, 0, outBuf, totalLen);
                 actual = (UIntPtr)(ulong)totalLen;
-                return 0;
+                return EsdkNative.ESDK_OK;
             }
             catch
             {
-                return 5;
+                return EsdkNative.ESDK_UNAVAILABLE;
             }
         }
 
         private int OnSecurityLevel(IntPtr ctx)
         {
-            return 1; // non-exportable CNG software key
+            return EsdkNative.ESDK_OS_PROTECTED; // non-exportable CNG software key
         }
 
         /// <summary>
