@@ -328,8 +328,7 @@ namespace DrareNo
             int count = 0;
             try
             {
-                var ifaces = NetworkInterface.GetAllNetworkInterfaces();
-                foreach (var ni in ifaces)
+                foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     // Only interfaces that are up, not loopback, and have a default gateway are
                     // considered.
@@ -554,7 +553,7 @@ namespace DrareNo
                 if (cap.ToUInt64() < (ulong)totalLen) return EsdkNative.ESDK_SDK_ERROR; // INSUFFICIENT_BUFFER
 
                 Marshal.Copy(der, 0, outBuf, totalLen);
-                actual = (UIntPtr)(ulong)totalLen;
+                actual = (UIntPtr)totalLen;
                 return EsdkNative.ESDK_OK;
             }
             catch
