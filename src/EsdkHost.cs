@@ -134,12 +134,12 @@ namespace DrareNo
                 {
                     return CngKey.Open(keyName, CngProvider.MicrosoftSoftwareKeyStorageProvider);
                 }
-                CngKeyCreationParameters p = new CngKeyCreationParameters
+                CngKeyCreationParameters creationParameters = new CngKeyCreationParameters
                 {
                     Provider = CngProvider.MicrosoftSoftwareKeyStorageProvider,
                     ExportPolicy = CngExportPolicies.None
                 };
-                return CngKey.Create(CngAlgorithm.ECDsaP256, keyName, p);
+                return CngKey.Create(CngAlgorithm.ECDsaP256, keyName, creationParameters);
             }
             catch
             {
@@ -158,16 +158,16 @@ namespace DrareNo
             }
             else
             {
-                CngKeyCreationParameters p = new CngKeyCreationParameters
+                CngKeyCreationParameters creationParameters = new CngKeyCreationParameters
                 {
                     ExportPolicy = CngExportPolicies.AllowPlaintextExport // must export to persist
                 };
                 // A null name makes the key ephemeral, so the blob file written below is its only
                 // persistent copy.
-                CngKey k = CngKey.Create(CngAlgorithm.ECDsaP256, null, p);
-                blob = k.Export(CngKeyBlobFormat.EccPrivateBlob);
+                CngKey key = CngKey.Create(CngAlgorithm.ECDsaP256, null, creationParameters);
+                blob = key.Export(CngKeyBlobFormat.EccPrivateBlob);
                 File.WriteAllBytes(blobPath, blob);
-                return k;
+                return key;
             }
         }
 
@@ -312,7 +312,7 @@ namespace DrareNo
         /// </summary>
         private void UpdateNetworkLocked()
         {
-            var nw = new EsdkNative.EsdkNetworkV1
+            var network = new EsdkNative.EsdkNetworkV1
             {
                 available = 0,
                 has_identity = 0,
@@ -322,7 +322,7 @@ namespace DrareNo
             };
             for (int d = 0; d < 16; d++)
             {
-                nw.dns[d] = new EsdkNative.EsdkDnsV1 { address = new byte[16] };
+                network.dns[d] = new EsdkNative.EsdkDnsV1 { address = new byte[16] };
             }
 
             int count = 0;
@@ -346,21 +346,21 @@ namespace DrareNo
 
                         // Set before the family check. A skipped address leaves this slot to be
                         // overwritten by the next one, or to fall outside dns_count.
-                        nw.dns[count].port = 53;
+                        network.dns[count].port = 53;
 
                         if (dns.AddressFamily == AddressFamily.InterNetwork && addrBytes.Length == 4)
                         {
-                            nw.dns[count].family = 4;
-                            nw.dns[count].scope_id = 0;
-                            Array.Copy(addrBytes, 0, nw.dns[count].address, 0, 4);
+                            network.dns[count].family = 4;
+                            network.dns[count].scope_id = 0;
+                            Array.Copy(addrBytes, 0, network.dns[count].address, 0, 4);
                             count++;
                         }
                         else if (dns.AddressFamily == AddressFamily.InterNetworkV6 && addrBytes.Length == 16)
                         {
-                            nw.dns[count].family = 6;
+                            network.dns[count].family = 6;
                             // The scope ID keeps link-local IPv6 servers usable.
-                            nw.dns[count].scope_id = (uint)dns.ScopeId;
-                            Array.Copy(addrBytes, 0, nw.dns[count].address, 0, 16);
+                            network.dns[count].scope_id = (uint)dns.ScopeId;
+                            Array.Copy(addrBytes, 0, network.dns[count].address, 0, 16);
                             count++;
                         }
                     }
@@ -372,10 +372,10 @@ namespace DrareNo
             }
             catch { }
 
-            nw.dns_count = (UIntPtr)count;
-            nw.available = (byte)(count > 0 ? 1 : 0);
+            network.dns_count = (UIntPtr)count;
+            network.available = (byte)(count > 0 ? 1 : 0);
 
-            EsdkNative.esdk_network_update(_sdkHandle, ref nw);
+            EsdkNative.esdk_network_update(_sdkHandle, ref network);
         }
 
         /// <summary>Polls esdk_status_json and drains events to refresh UI state.</summary>
@@ -395,8 +395,8 @@ namespace DrareNo
         {
             byte[] buf = new byte[65536];
             UIntPtr actual;
-            int sc = EsdkNative.esdk_status_json(_sdkHandle, buf, (UIntPtr)buf.Length, out actual);
-            if (sc == EsdkNative.ESDK_OK)
+            int statusCode = EsdkNative.esdk_status_json(_sdkHandle, buf, (UIntPtr)buf.Length, out actual);
+            if (statusCode == EsdkNative.ESDK_OK)
             {
                 // actual counts a trailing NUL. For example, actual = 20 decodes 19 bytes, and
                 // actual = 0 decodes nothing.
